@@ -22,7 +22,7 @@ namespace driverInstall
         {
             // The settings file is read first and the command line after it, so /s and /e can only
             // switch options on. They can never switch off a value set to 1 in setup.ini.
-            string lfilepath = "", lfile = "", command_line = "";
+            string lfilepath = "", lfile = "caltavex.log", command_line = "";
             string logpath = Path.GetTempPath();
             string silent_install_param = "";
             int result;
@@ -70,9 +70,6 @@ namespace driverInstall
             {
                 foreach (string s in args)
                 {
-                    // When several arguments are given, each one that is not /f2 resets the log
-                    // location to %temp%\caltavex.log. So the last argument decides where the log
-                    // goes.
                     if (s.Equals("/s", StringComparison.OrdinalIgnoreCase))
                         silent_install = true;        // set silent install with dpinst.exe
                     else
@@ -100,15 +97,8 @@ namespace driverInstall
                                 }
                                 break;
                             default:
-                                logpath = Path.GetTempPath();
-                                lfile = "caltavex.log";
                                 break;
                         }
-                    }
-                    else
-                    {
-                        logpath = Path.GetTempPath();
-                        lfile = "caltavex.log";
                     }
                 }
                 // When /f2 names an existing folder, the log file name comes from the argument
