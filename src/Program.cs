@@ -63,6 +63,7 @@ namespace driverInstall
                         }
                     }
                 }
+                iniread.Close();
             }
 
             // Parse command line args
@@ -113,6 +114,7 @@ namespace driverInstall
 
             // The log is opened in append mode, so several runs accumulate in one file.
             StreamWriter log_file = new StreamWriter(logpath, true);
+            log_file.AutoFlush = true;
 
             string workpath = Path.GetTempPath(); // where extract the files
             string full_exe_path = "";
@@ -275,9 +277,8 @@ namespace driverInstall
             catch (Exception e)
             {
                 MessageBox.Show(e.Message);
+                return -1;
             }
-            // If Start threw, this line is reached with no started process, and reading ExitCode
-            // then throws.
             return cmd_Process.ExitCode;
         }
 

@@ -19,7 +19,7 @@ namespace driverInstall.Tests
 
         string Log => File.ReadAllText(Path.Combine(folder, "caltavex.log"));
 
-        (int exitCode, string output) Run(string arguments, string architecture = "AMD64", string lang = "en_US.UTF-8")
+        (int exitCode, string output) Run(string arguments, string architecture = "AMD64", string lang = "en_US.UTF-8", bool pressReturnOnMessageBoxes = false)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + SetupExe + "\" " + arguments)
             {
@@ -32,6 +32,12 @@ namespace driverInstall.Tests
             start.Environment["MONO_IOMAP"] = "all";
             start.Environment["LANG"] = lang;
             start.Environment.Remove("LC_ALL");
+            if (pressReturnOnMessageBoxes)
+            {
+                // A message box waits for a click: under Xvfb, xdotool presses Return until the display ends
+                start.FileName = "xvfb-run";
+                start.Arguments = "-a sh -c \"(while xdotool key Return; do sleep 1; done) >/dev/null 2>&1 & mono \\\"$0\\\" $*\" \"" + SetupExe + "\" " + arguments;
+            }
             using Process setup = Process.Start(start);
             string output = setup.StandardOutput.ReadToEnd();
             Assert.True(setup.WaitForExit(60000), "setup did not end");
@@ -52,6 +58,18 @@ namespace driverInstall.Tests
             Assert.Contains(logged, Log);
             Assert.Contains("Installation was successfull. Resultcode = 0", Log);
             Assert.False(Directory.Exists(Path.Combine(folder, extractFolder)));
+        }
+
+        [Fact]
+        public void InstallerThatCannotStartIsLoggedAndReturnedAsFailure()
+        {
+            // A folder where dpinst.exe goes: its extraction and its start fail, each with a message box
+            Directory.CreateDirectory(Path.Combine(folder, "x64", "dpinst.exe"));
+            var (exitCode, _) = Run("", pressReturnOnMessageBoxes: true);
+
+            Assert.Equal(255, exitCode);
+            Assert.Contains("Installation was not completely successfull. Resultcode = -1", Log);
+            Assert.False(Directory.Exists(Path.Combine(folder, "x64")));
         }
 
         [Fact]
