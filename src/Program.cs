@@ -290,29 +290,29 @@ namespace driverInstall
 
             try
             {
-                XmlTextReader read_ointUtil = new XmlTextReader(xmlName);
+                XmlTextReader xmlread = new XmlTextReader(xmlName);
                 // External entity and DTD resolution is turned off while the language list is
                 // read.
-                read_ointUtil.XmlResolver = null;
+                xmlread.XmlResolver = null;
 
                 //Loop through the XML file
-                while (read_ointUtil.Read())
+                while (xmlread.Read())
                 {
-                    if (read_ointUtil.NodeType == XmlNodeType.Element && (read_ointUtil.Name == "language"))
+                    if (xmlread.NodeType == XmlNodeType.Element && (xmlread.Name == "language"))
                     {
                         //read the attribute and value
-                        while (read_ointUtil.MoveToNextAttribute())
+                        while (xmlread.MoveToNextAttribute())
                         {
-                            if (read_ointUtil.Name == "code" && (read_ointUtil.Value.ToLower() == os_locale))
+                            if (xmlread.Name == "code" && (xmlread.Value.ToLower() == os_locale))
                             {
-                                read_ointUtil.Close();
+                                xmlread.Close();
                                 return true;
                             }
                         }
                     }
                 }
 
-                read_ointUtil.Close();
+                xmlread.Close();
                 return false;
             }
             catch (Exception)
